@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using Galtarix.QUANODOR.Global;
 
 namespace Galtarix.QUANODOR.ConfigInterface
 {

@@ -56,7 +56,7 @@ namespace PatchInstaller
                     if (!rm.All(ch => "acdemopsuvACDEMOPSUV".IndexOf(ch) >= 0))
                         rm = "";
 
-                    string filePatchAmd = returnCode[2];
+                    string filePatchAmd = returnCode[2] ?? string.Empty;
                     //addd path returned from hhelper initpatch 
                     string file = returnCode[0];
                     string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe");
