@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void BroadcastListenerAnswersAWellFormedQuery()
+        public async Task BroadcastListenerAnswersAWellFormedQuery()
         {
             QUANODORConfigProxy proxy = Connect();
             eInstanceType type = proxy.GetSearchServerType();
@@ -105,12 +105,12 @@ namespace Tests
 
             Send("1:test");
             Send("1:test:notaport");
-            Assert.False(accept.Wait(3000));
+            Assert.NotSame(accept, await Task.WhenAny(accept, Task.Delay(3000)));
 
             Send("1:test:" + port);
-            Assert.True(accept.Wait(10000));
-            using (StreamReader reader = new StreamReader(accept.Result.GetStream()))
-                Assert.Equal(string.Format("2:{0}:{1}:{2}:{3}", Environment.MachineName, ServerFixture.Port, (int)type, GlobalSettings.DefaultInstanceName), reader.ReadToEnd());
+            Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(10000)));
+            using (StreamReader reader = new StreamReader((await accept).GetStream()))
+                Assert.Equal(string.Format("2:{0}:{1}:{2}:{3}", Environment.MachineName, ServerFixture.Port, (int)type, GlobalSettings.DefaultInstanceName), await reader.ReadToEndAsync());
             answers.Stop();
         }
     }

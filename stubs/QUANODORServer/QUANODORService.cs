@@ -21,7 +21,7 @@ namespace QUANODORServer
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Single)]
-    public class QUANODORService : IKSMSConfiguration, IKSMSStreaming
+    class QUANODORService : IKSMSConfiguration, IKSMSStreaming
     {
         Dictionary<string, Database> m_Databases = new Dictionary<string, Database>();
         List<ClusterNode> m_Nodes = new List<ClusterNode>();
