@@ -56,8 +56,6 @@ namespace Galtarix.QUANODOR.Global
 
         private static void TransformInPlace(byte[] data, ICryptoTransform transform)
         {
-            if (data.Length % BlockSize != 0)
-                throw new ArgumentException("Data must be a whole number of 16-byte blocks.");
             using (transform)
             {
                 byte[] result = transform.TransformFinalBlock(data, 0, data.Length);
