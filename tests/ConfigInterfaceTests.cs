@@ -29,15 +29,18 @@ namespace Tests
             return node;
         }
 
-        [Fact]
-        public void ClusterNodeSaveThenLoadGivesTheNodeBack()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ClusterNodeSaveThenLoadGivesTheNodeBack(bool indent)
         {
             ClusterNode saved = new ClusterNode("srv", "inst", 22000, false, "DOMAIN", "admin", "secret");
-            saved.NodeIdentifier = Guid.NewGuid();
+            Assert.Equal("ClusterNode srv/inst:22000", saved.ToString());
+            Assert.NotEqual(new ClusterNode(), saved);
             saved.MasterIdentifier = saved.NodeIdentifier;
             saved.LoadBalancerIdentifier = Guid.NewGuid();
             StringBuilder xml = new StringBuilder();
-            XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { Indent = true });
+            XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { Indent = indent });
             saved.Save(ref writer);
             writer.Flush();
             Assert.DoesNotContain(Convert.ToBase64String(Plain(saved.Password)), xml.ToString());
@@ -45,6 +48,7 @@ namespace Tests
             ClusterNode loaded = Load(xml.ToString());
             Assert.Equal("MasterNode srv/inst:22000", loaded.ToString());
             Assert.Equal(saved, loaded);
+            Assert.Contains(loaded, new HashSet<ClusterNode> { saved });
             Assert.Equal(saved.LoadBalancerIdentifier, loaded.LoadBalancerIdentifier);
             Assert.Equal(new[] { "DOMAIN", "admin" }, new[] { loaded.Domain, loaded.UserName });
             Assert.Equal(Plain(saved.Password), Plain(loaded.Password));
@@ -59,14 +63,15 @@ namespace Tests
             Assert.Empty(loaded.Password);
         }
 
-        static string Package(string folderOfSecond)
+        static string Package(string folderOfSecond, bool indent = true)
         {
             string folder = Mono.TempFolder();
-            File.WriteAllText(Path.Combine(folder, DatabaseImportExportSettings.ImportExportContentFilename),
-                "<Content>\n  <Version>1</Version>\n" +
+            string content = "<Content>\n  <Version>1</Version>\n" +
                 "  <Database>\n    <DatabaseName>A</DatabaseName>\n    <DatabaseFolder>A</DatabaseFolder>\n    <FullExport>true</FullExport>\n    <DatabaseType>0</DatabaseType>\n  </Database>\n" +
                 "  <Database>\n    <DatabaseName>B</DatabaseName>\n    <DatabaseFolder>" + folderOfSecond + "</DatabaseFolder>\n    <FullExport>false</FullExport>\n    <DatabaseType>0</DatabaseType>\n  </Database>\n" +
-                "</Content>\n");
+                "</Content>\n";
+            File.WriteAllText(Path.Combine(folder, DatabaseImportExportSettings.ImportExportContentFilename),
+                indent ? content : content.Replace("\n", "").Replace("  ", ""));
             return folder;
         }
 
@@ -83,6 +88,12 @@ namespace Tests
 
             List<DatabaseImportExportSettings> all = DatabaseImportExportSettings.ReadContentFileAndSettings(folder, null, 1);
             Assert.Equal(new[] { "A", "B" }, all.Select(o => o.DatabaseName));
+            Assert.True(all[0].FullExport);
+
+            folder = Package("B", false);
+            all = DatabaseImportExportSettings.ReadContentFileAndSettings(folder, null, 1);
+            Assert.Equal(new[] { "A", "B" }, all.Select(o => o.DatabaseName));
+            Assert.Equal(new[] { Path.Combine(folder, "A"), Path.Combine(folder, "B") }, all.Select(o => o.Folder));
             Assert.True(all[0].FullExport);
         }
 

@@ -22,10 +22,12 @@ namespace Tests
             File.WriteAllText(Path.Combine(m_Folder, "pre.msp"), "pre-patch");
         }
 
-        string Install(string arguments)
+        string Install(string arguments, string log = @"logs\patch.log")
         {
-            Mono.Run(Path.Combine(m_Folder, "PatchInstaller.exe"), arguments + @" /log logs\patch.log /quiet", m_Folder, m_Registry);
-            return File.ReadAllText(Path.Combine(m_Folder, "logs", "patch.log"));
+            string path = Path.Combine(m_Folder, log.Replace('\\', Path.DirectorySeparatorChar));
+            File.Delete(path);
+            Mono.Run(Path.Combine(m_Folder, "PatchInstaller.exe"), arguments + " /log " + log + " /quiet", m_Folder, m_Registry);
+            return File.ReadAllText(path);
         }
 
         string Msiexec()
@@ -50,11 +52,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ReportsAnInstallerThatCannotStart()
+        {
+            InstalledServer("1");
+            File.Delete(Path.Combine(m_Folder, "msiexec.exe"));
+            string log = Install("/mspfile fix.msp /productname QUANODOR /ktversion 5.5 /OEM \"QUANODOR 5.5\" /upgradetype P /patch 2 /servicepack 0", "patch.log");
+            Assert.Contains("The msiexec command throw an unexpected exception", log);
+            Assert.DoesNotContain("successfully installed", log);
+        }
+
+        [Fact]
         public void RefusesTheInstalledFixPack()
         {
             InstalledServer("2");
             string log = Install("/mspfile fix.msp /productname QUANODOR /ktversion 5.5 /OEM \"QUANODOR 5.5\" /upgradetype P /patch 2 /servicepack 0");
             Assert.Contains("This fix pack is already installed.", log);
+            log = Install("/mspfile fix.msp /productname QUANODOR /ktversion 5.5 /OEM \"QUANODOR 5.5\" /upgradetype P /patch 3 /servicepack 1");
+            Assert.Contains("The fix pack can only be installed on top of Service Pack 1.", log);
             Assert.Null(Msiexec());
         }
 
@@ -72,11 +86,20 @@ namespace Tests
         [Fact]
         public void ThinClientNeedsTheRequiredMainProductFixPack()
         {
+            string absent = Install("/mspfile fix.msp /productname TC /ktversion 4.0 /OEM \"KTM Thin Client Server\" /upgradetype P /patch 1 /servicepack 1");
+            Assert.Contains("The target product Galtarix Transformation Modules - Thin Client Server 4.0 is not installed.", absent);
             Mono.SetValues(m_Registry, Main, "ProductName", patchInstallerHelper.DefaultTitle, "CurrentVersion", "4.0", "WebServerVersion", "4.0");
             Mono.SetValues(m_Registry, Main + @"\4.0", "Patch", "1", "ServicePack", "1", "WebServerPatch", "0", "WebServerServicePack", "1");
             string log = Install("/mspfile fix.msp /productname TC /ktversion 4.0 /OEM \"KTM Thin Client Server\" /upgradetype P /patch 1 /servicepack 1 /requiredktmpatch 2");
             Assert.Contains("The required product Galtarix Transformation Modules Service Pack 1 Fix Pack 2 is not installed.", log);
             Assert.Null(Msiexec());
+
+            Mono.SetValues(m_Registry, Main + @"\4.0", "Patch", "0", "ServicePack", "2", "WebServerPatch", "0", "WebServerServicePack", "1");
+            Install("/mspfile fix.msp /productname TC /ktversion 4.0 /OEM \"KTM Thin Client Server\" /upgradetype P /patch 1 /servicepack 1 /requiredktmpatch 2");
+            Assert.EndsWith("fix.msp", Msiexec().Trim());
+            File.Delete(Path.Combine(m_Folder, "msiexec.log"));
+            Install("/mspfile fix.msp /prepatch pre.msp /productname TC /ktversion 4.0 /OEM \"KTM Thin Client Server\" /upgradetype LP /language fr");
+            Assert.EndsWith("fix.msp", Msiexec().Trim());
         }
 
         [Fact]
@@ -84,6 +107,7 @@ namespace Tests
         {
             string log = Install("/OEM QUANODOR /upgradetype P");
             Assert.Contains("Syntax:", log);
+            Assert.Contains("Syntax:", Install("/mspfile fix.msp"));
             Assert.Null(Msiexec());
         }
 

@@ -96,7 +96,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
             Password = encryptedPW;
 
             CorrespondingLoadBalancer = string.Empty;
-            NodeIdentifier = new Guid();
+            NodeIdentifier = Guid.NewGuid();
             ConfigProxy = null;
         }
 
@@ -107,7 +107,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
         {
             // These defaults apply to nodes created in code or filled by Load.
             // DataContractSerializer builds instances without calling any constructor.
-            NodeIdentifier = new Guid();
+            NodeIdentifier = Guid.NewGuid();
             ConfigProxy = null;
             ClusterNodeStatus = eClusterNodeStatus.NOT_USED;
         }
@@ -141,7 +141,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
         /// <returns></returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return NodeIdentifier.GetHashCode();
         }
 
         public bool IsMaster()
@@ -228,11 +228,14 @@ namespace Galtarix.QUANODOR.ConfigInterface
         {
             int version = 0;
             bool quit = false;
-            // The loop ends at the end of input or after a node named ClusterNode, whether start
-            // or end tag. Read runs before quit is checked, so one more node is consumed after
-            // that. Unknown elements fall to default and are skipped.
-            while (reader.Read() && !quit)
+            // The loop ends at the end of input or on a node named ClusterNode, whether start or
+            // end tag, and leaves the reader there. Each ReadElementContent call already moves to
+            // the next node, so only nodes that fall to default are followed by a Read. Unknown
+            // elements fall to default and are skipped.
+            bool consumed = false;
+            while (!quit && (consumed || reader.Read()))
             {
+                consumed = true;
                 switch(reader.Name)
                 {
                     case "Version":
@@ -290,6 +293,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
                         quit = true;
                         break;
                     default:
+                        consumed = false;
                         break;
                 }
 

@@ -31,7 +31,18 @@ namespace Galtarix.QUANODOR.ConfigInterface
                 // Without the ping no call is made here, so a wrong server or credential only
                 // shows up on first use.
                 if (pingWithCredentials)
-                    cofigProxy.PingWithCredentials();
+                {
+                    try
+                    {
+                        cofigProxy.PingWithCredentials();
+                    }
+                    catch
+                    {
+                        // A failed ping leaves the channel open or faulted, so it is aborted.
+                        cofigProxy.Abort();
+                        throw;
+                    }
+                }
             }
             catch (EndpointNotFoundException)
             {
@@ -42,7 +53,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
             }
             catch (SecurityAccessDeniedException)
             {
-                string securityAccesDeniedMessage = ConfigInterface_lng.AccessDenied;
+                string securityAccesDeniedMessage = string.Format(ConfigInterface_lng.AccessDenied, servername, port);
                 throw new SecurityAccessDeniedException(securityAccesDeniedMessage);
             }
             catch (FaultException e)
@@ -161,12 +172,13 @@ namespace Galtarix.QUANODOR.ConfigInterface
             NetTcpBinding tcpBinding = new NetTcpBinding(SecurityMode.Transport);
             tcpBinding.Security.Transport.ClientCredentialType = TcpClientCredentialType.Windows;
             // Buffered mode holds each whole message in memory, up to MaxReceivedMessageSize of
-            // Int32.MaxValue bytes (2 GB minus one byte).
+            // Int32.MaxValue bytes (2 GB minus one byte); MaxBufferSize must be the same value.
             tcpBinding.TransferMode = TransferMode.Buffered;
             tcpBinding.ReceiveTimeout = new TimeSpan(24, 0, 0);               // 24 x 60 x 60 x 10000000
             tcpBinding.OpenTimeout = new TimeSpan(0, 10, 0);                  // 10 minutes
             tcpBinding.SendTimeout = new TimeSpan(24, 0, 0);                  // 24 x 60 x 60 x 10000000
             tcpBinding.MaxReceivedMessageSize = (long)Int32.MaxValue;         // 2 GB
+            tcpBinding.MaxBufferSize = Int32.MaxValue;
             return tcpBinding;
         }
         public static NetTcpBinding CreateTcpBindingForStreaming()

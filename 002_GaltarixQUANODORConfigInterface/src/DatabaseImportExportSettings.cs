@@ -41,12 +41,16 @@ namespace Galtarix.QUANODOR.ConfigInterface
             eDatabaseType currentDbType = eDatabaseType.NORMAL;
             bool currentFullExport = false;
             DatabaseImportExportSettings currentSettings = null;
-            while (reader.Read())
+            // True when a ReadElementContent call has already moved the reader to the next node.
+            bool consumed = false;
+            while (consumed || reader.Read())
             {
+                consumed = false;
                 switch (reader.Name)
                 {
                     case "Version":  // The content of this element determines the type of the container file
                         versionNumber = reader.ReadElementContentAsInt();
+                        consumed = true;
                         break;
                     case "Database":
                         // Name, folder and full-export flag are reset for each Database element.
@@ -57,9 +61,10 @@ namespace Galtarix.QUANODOR.ConfigInterface
 
                         bool quit = false;
                         // The inner loop reads until the next node named Database, normally its
-                        // end tag.
-                        while (reader.Read() && !quit)
+                        // end tag, and stops on it.
+                        while (!quit && (consumed || reader.Read()))
                         {
+                            consumed = true;
                             switch (reader.Name)
                             {
                                 case "DatabaseName":
@@ -87,8 +92,10 @@ namespace Galtarix.QUANODOR.ConfigInterface
                                     break;
                                 case "Database":
                                     quit = true;
+                                    consumed = false;
                                     break;
                                 default:
+                                    consumed = false;
                                     break;
                             }
                         }

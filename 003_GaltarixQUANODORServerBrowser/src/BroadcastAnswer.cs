@@ -76,9 +76,9 @@ namespace Galtarix.QUANODOR.ServerBrowser
 
         private bool GetTypeFromService(ref eInstanceType eType, string InstanceName, int Port)
         {
+            QUANODORConfigProxy client = null;
             try
             {
-                QUANODORConfigProxy client = null;
                 client = ConnectionHelper.Connect("localhost", InstanceName, Port, false, string.Empty, string.Empty, string.Empty, false);
                 eType = client.GetSearchServerType();
                 client.Close();
@@ -87,6 +87,8 @@ namespace Galtarix.QUANODOR.ServerBrowser
             }
             catch (Exception)
             {
+                if (client != null)
+                    client.Abort();
                 return false;
             }
         }
@@ -148,6 +150,8 @@ namespace Galtarix.QUANODOR.ServerBrowser
                 // Log the error.
                 string sMessage = String.Format("Failed to send broadcast answer to {0}:{1}, because {2}.", m_ResponseServerName, m_ResponsePort, exc.Message);
                 Log(sMessage);
+                if (client != null)
+                    client.Close();
             }
         }
     }

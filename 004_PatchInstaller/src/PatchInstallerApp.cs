@@ -114,11 +114,11 @@ namespace PatchInstaller
                         if (patchInstallerHelper.InstallprePatch)
                         {
                             Process process1 = Process.Start(processStartInfo);
-                            // WaitForInputIdle throws once the process has exited, so it is only
-                            // called while msiexec is still running.
+                            // WaitForInputIdle throws once the process has exited, which can
+                            // happen between the check and the call; that case is ignored.
                             if (!process1.HasExited)
                             {
-                                process1.WaitForInputIdle();
+                                try { process1.WaitForInputIdle(); } catch (InvalidOperationException) { }
                                 process1.WaitForExit();
                             }
                             int exitCode = process1.ExitCode;
@@ -136,7 +136,7 @@ namespace PatchInstaller
                             Process process = Process.Start(processStartInfoProd);
                             if (!process.HasExited)
                             {
-                                process.WaitForInputIdle();
+                                try { process.WaitForInputIdle(); } catch (InvalidOperationException) { }
                                 process.WaitForExit();
                             }
                             int exitCode = process.ExitCode;
@@ -156,6 +156,7 @@ namespace PatchInstaller
                     catch (Exception ex)
                     {
                         log.message("The msiexec command throw an unexpected exception");
+                        msg += ex.Message;
                         // Exception details reach the log only when dialogs are enabled; with
                         // quiet=1 just the generic line is written.
                         if (quiet)

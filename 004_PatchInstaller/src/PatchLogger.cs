@@ -26,8 +26,8 @@ namespace PatchInstaller
                 return;
             }
             // The folder is never created, so a log path in a missing directory disables logging
-            // instead of throwing.
-            if (!Directory.Exists(Path.GetDirectoryName(this.path)))
+            // instead of throwing. A plain file name means the current folder.
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(this.path))))
             {
                 return;
             }

@@ -99,13 +99,14 @@ namespace PatchInstaller
             CmdLnArgs = new Dictionary<string, string>();
 
             CmdLnArgs = returnCommandLineArgs(RawArgs);
-            // OEM is read before checkCommandLineArgs runs, so an /OEM argument must be present
-            // when the helper is constructed.
-            IsThinClient = CmdLnArgs["OEM"].EndsWith(KTM_THIN_CLIENT_OEM);
+            // OEM is read before checkCommandLineArgs runs; a missing /OEM counts as empty, so
+            // checkCommandLineArgs reports it with the syntax help.
+            string oem = getCmdLineArgs("OEM") ?? string.Empty;
+            IsThinClient = oem.EndsWith(KTM_THIN_CLIENT_OEM);
             // "QUANODORAdmin" also starts with "QUANODOR", so the admin prefix has to be excluded here.
             // That keeps IsQUANODOR and IsQUANODORAdmin from both being true.
-            IsQUANODOR = CmdLnArgs["OEM"].StartsWith(QUANODOR_OEM) && ! CmdLnArgs["OEM"].StartsWith(QUANODORAdmin_OEM);
-            IsQUANODORAdmin = CmdLnArgs["OEM"].StartsWith(QUANODORAdmin_OEM);
+            IsQUANODOR = oem.StartsWith(QUANODOR_OEM) && ! oem.StartsWith(QUANODORAdmin_OEM);
+            IsQUANODORAdmin = oem.StartsWith(QUANODORAdmin_OEM);
             InstallprePatch = false;
         }
 
@@ -563,18 +564,20 @@ namespace PatchInstaller
             // set back before returning.
             IsThinClient = false;
             var installedKtmArgs = returnRegistryArgs();
-            int requiredSP = Int32.Parse(cmdlineArgs["servicepack"]);
-            // On thin client installs, /requiredktmpatch must be given as an integer.
-            int requiredPatch = Int32.Parse(cmdlineArgs["requiredktmpatch"]);
-            // The installed number may be higher than the required one. For example, required SP1
-            // with installed SP2 passes.
+            // A missing /servicepack (language packs) or /requiredktmpatch requires nothing.
+            int requiredSP = Int32.Parse(getCmdLineArgs("servicepack") ?? "0");
+            int requiredPatch = Int32.Parse(getCmdLineArgs("requiredktmpatch") ?? "0");
+            // The installed number may be higher than the required one, and a higher installed
+            // service pack passes whatever its fix pack. For example, required SP1 FP3 with
+            // installed SP2 FP0 passes.
             Boolean dependenciesSPOk = requiredSP <= Int32.Parse(installedKtmArgs["servicepack"]);
-            Boolean dependenciesPatchOk = requiredPatch <= Int32.Parse(installedKtmArgs["patch"]);
+            Boolean dependenciesPatchOk = requiredSP < Int32.Parse(installedKtmArgs["servicepack"]) || requiredPatch <= Int32.Parse(installedKtmArgs["patch"]);
 
             if (!dependenciesSPOk || !dependenciesPatchOk )
             {
                 // get variables for a compatible main product
                 installedKtmArgs.Add("upgradetype", cmdlineArgs["upgradetype"]);
+                installedKtmArgs.Add("language", getCmdLineArgs("language"));
                 Dictionary<string, string> spArgs = setTextVariables( installedKtmArgs );
 
                 StringBuilder sb = new StringBuilder( spArgs["ProductName"] );
@@ -715,6 +718,10 @@ namespace PatchInstaller
                 {
                     registryArgs.Add("OEM", "BririRia4 Inbound Center Thin Client Server");
                 }
+                else
+                {
+                    registryArgs.Add("OEM", "None");
+                }
             }
             else if (IsQUANODOR)
             {
@@ -795,6 +802,7 @@ namespace PatchInstaller
             else
             {
                 object value = rk.GetValue(hk_keyname, hk_default);
+                rk.Close();
                 hk_value = value == null ? hk_default : value.ToString();
             }
             return hk_value;
@@ -863,13 +871,13 @@ namespace PatchInstaller
             else if (cmdlineArgs["upgradetype"] == "P" && cmdlineArgs["servicepack"] != "0")
             {
                 textVariables.Add("UpgradeTypeAbbr", "SP" + cmdlineArgs["servicepack"] + " " + "P" + cmdlineArgs["patch"]);
+                // Read by checkPatchValidity when the fix pack needs a higher service pack.
+                textVariables.Add("PUpgradeOlderSp", "The fix pack can only be installed on top of Service Pack " + cmdlineArgs["servicepack"] + ".");
                 textVariables.Add("VersionAndComplement", cmdlineArgs["ktversion"] + "." + cmdlineArgs["servicepack"] + "." + cmdlineArgs["patch"]);
             }
             else if (cmdlineArgs["upgradetype"] == "SP")
             {
                 textVariables.Add("UpgradeTypeAbbr", "SP" + cmdlineArgs["servicepack"]);
-                // This text is added only when building texts for a service pack.
-                textVariables.Add("PUpgradeOlderSp", "The fix pack can only be installed on top of Service Pack " + cmdlineArgs["servicepack"] + ".");
                 textVariables.Add("VersionAndComplement", cmdlineArgs["ktversion"] + "." + cmdlineArgs["servicepack"]);
             }
             

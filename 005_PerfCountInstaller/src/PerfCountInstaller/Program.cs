@@ -30,8 +30,10 @@ namespace PerfCountInstaller
                 }
                 catch (Exception ex)
                 {
-                    // Install errors are only shown to the user, and the tool then exits normally.
+                    // Install errors are shown and then rethrown, like uninstall errors, so the
+                    // process does not end with a success code.
                     MessageBox.Show("Unexpected error during performance counter installation. " + ex.Message);
+                    throw;
                 }
             }
             else if (args[0].ToLower() == "/uninstall")

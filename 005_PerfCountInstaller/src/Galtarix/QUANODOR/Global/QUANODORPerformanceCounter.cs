@@ -193,7 +193,7 @@ namespace Galtarix.QUANODOR.Global
                     // equal to the list total.
                     m_SumCount -= vItem.Value;
                     m_vItems.RemoveFirst();
-                    vItem = m_vItems.First();
+                    vItem = m_vItems.FirstOrDefault();
 
                     if (m_vItems.Count > 0)
                     {
@@ -249,7 +249,7 @@ namespace Galtarix.QUANODOR.Global
     {
         /// <summary>
         /// One static collection that AddPerformanceCounter fills and
-        /// PerformanceCounterCategory.Create reads. It is shared by every call in the process.
+        /// PerformanceCounterCategory.Create reads. InstallPerformanceCounter clears it first.
         /// </summary>
         private static System.Diagnostics.CounterCreationDataCollection m_vCounterCreationDataCollection = new System.Diagnostics.CounterCreationDataCollection();
         private const string strCategory = "Galtarix Search and Matching Server";
@@ -349,6 +349,7 @@ namespace Galtarix.QUANODOR.Global
             //
             // create performance counter for KMSServerComponent Information
             //
+            m_vCounterCreationDataCollection.Clear();
             AddPerformanceCounter(strNumberOfSearchRequests, strDescrNumberOfSearchRequests,
                                       PerformanceCounterType.NumberOfItems64);
             // Every counter is NumberOfItems64, so Windows shows the raw value. The averages and
