@@ -570,8 +570,9 @@ namespace PatchInstaller
             // The installed number may be higher than the required one, and a higher installed
             // service pack passes whatever its fix pack. For example, required SP1 FP3 with
             // installed SP2 FP0 passes.
-            Boolean dependenciesSPOk = requiredSP <= Int32.Parse(installedKtmArgs["servicepack"]);
-            Boolean dependenciesPatchOk = requiredSP < Int32.Parse(installedKtmArgs["servicepack"]) || requiredPatch <= Int32.Parse(installedKtmArgs["patch"]);
+            int installedSP = Int32.Parse(installedKtmArgs["servicepack"]);
+            Boolean dependenciesSPOk = requiredSP <= installedSP;
+            Boolean dependenciesPatchOk = requiredSP < installedSP || requiredPatch <= Int32.Parse(installedKtmArgs["patch"]);
 
             if (!dependenciesSPOk || !dependenciesPatchOk )
             {
