@@ -24,11 +24,10 @@ namespace PatchInstaller
 
                 PatchLogger log = new PatchLogger(patchInstallerHelper.getCmdLineArgs("log"));
 
-                bool quiet = true;
-                // The flag is inverted: "quiet" true means dialogs are shown, and only quiet=1
-                // suppresses them, including the confirmation prompt.
+                bool showDialogs = true;
+                // Only quiet=1 suppresses the dialogs, including the confirmation prompt.
                 if (patchInstallerHelper.getCmdLineArgs("quiet") == "1")
-                    quiet = false;
+                    showDialogs = false;
 
                 // Filled by initPatchInstaller: on success [0] is the main patch file and [2] the
                 // pre-patch file; on failure [0] is the message text and [1] the caption.
@@ -36,7 +35,7 @@ namespace PatchInstaller
                 //Init and make teh user agree 
                 if (patchInstallerHelper.initPatchInstaller(ref returnCode))
                 {
-                    if (quiet == true)
+                    if (showDialogs)
                     {
                         if (MessageBox.Show(null, patchInstallerHelper.getTextVariable("ReallyInstall"), patchInstallerHelper.getTextVariable("MessageBoxCaption"), MessageBoxButtons.YesNo, MessageBoxIcon.None) == DialogResult.Yes)
                             log.message(patchInstallerHelper.getTextVariable("SetupStarted"));
@@ -159,7 +158,7 @@ namespace PatchInstaller
                         msg += ex.Message;
                         // Exception details reach the log only when dialogs are enabled; with
                         // quiet=1 just the generic line is written.
-                        if (quiet)
+                        if (showDialogs)
                         {
                             log.message(ex.Message + "\n" + ex.StackTrace);
                             MessageBox.Show(null, ex.Message + "\n\n" + ex.StackTrace, patchInstallerHelper.getTextVariable("MessageBoxCaption"), MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -218,14 +217,14 @@ namespace PatchInstaller
                             msg += "\nYour workstation must be rebooted for the changes to take effect.";
                         }
 
-                        if (quiet)
+                        if (showDialogs)
                             MessageBox.Show(null, msg, patchInstallerHelper.getTextVariable("MessageBoxCaption"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                         log.message(msg);
                     }
                 }
                 else
                 {
-                    if (quiet)
+                    if (showDialogs)
                         MessageBox.Show(null, returnCode[0], returnCode[1], MessageBoxButtons.OK, MessageBoxIcon.Error);
                     log.message(returnCode[0]);
                 }

@@ -33,8 +33,7 @@ namespace PatchInstaller
             }
             using (StreamWriter writer = File.AppendText(this.path))
             {
-                string str = string.Format("{0:G}: {1}.", DateTime.Now, msg);
-                writer.WriteLine(str);
+                writer.WriteLine(string.Format("{0:G}: {1}.", DateTime.Now, msg));
             }
         }
     }

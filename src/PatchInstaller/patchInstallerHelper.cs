@@ -96,8 +96,6 @@ namespace PatchInstaller
             dictLanguages.Add("zh-CN", "Simplified Chinese");
             #endregion
 
-            CmdLnArgs = new Dictionary<string, string>();
-
             CmdLnArgs = returnCommandLineArgs(RawArgs);
             // OEM is read before checkCommandLineArgs runs; a missing /OEM counts as empty, so
             // checkCommandLineArgs reports it with the syntax help.
@@ -120,9 +118,7 @@ namespace PatchInstaller
             {
                 // Text variables are built before the validity checks because every error message
                 // they return is looked up in this dictionary.
-                TextVariables = new Dictionary<string, string>();
                 TextVariables = setTextVariables(CmdLnArgs);
-                RegArgs = new Dictionary<string, string>();
                 // The registry values read depend on IsThinClient, IsQUANODOR and IsQUANODORAdmin, so
                 // these flags must already be set by the constructor.
                 RegArgs = returnRegistryArgs();
@@ -312,12 +308,12 @@ namespace PatchInstaller
         /// Only ever sets flags to true and never clears them, so the caller must pass them in as
         /// false.
         /// </summary>
-        public void GetTerminationInfo(int r, ref bool bRebootRequired, ref bool bErrorOcurred, ref bool bUserCanceled)
+        public void GetTerminationInfo(int exitCode, ref bool bRebootRequired, ref bool bErrorOcurred, ref bool bUserCanceled)
         {
-            switch(r)
+            switch(exitCode)
             {
                 // Any code other than 0, 3010 and 1602 marks an error, including 1641 and 8192.
-                case 0:
+                case ERROR_SUCCESS:
                     break;
                 
                 case ERROR_SUCCESS_REBOOT_REQUIRED:
@@ -444,8 +440,8 @@ namespace PatchInstaller
                         
                         // The patch numbers are parsed, so both must be integers, but only the
                         // service pack difference decides the outcome for a service pack.
-                        int installedPatch = Int32.Parse(cmdlineArgs["patch"]);
-                        int patch = Int32.Parse(registryArgs["patch"]);
+                        int patch = Int32.Parse(cmdlineArgs["patch"]);
+                        int installedPatch = Int32.Parse(registryArgs["patch"]);
                         int diffSP = Int32.Parse(cmdlineArgs["servicepack"]) - Int32.Parse(registryArgs["servicepack"]);
 
                         // A service pack is valid only when its number is higher than the

@@ -147,7 +147,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
         public bool IsMaster()
         {
             // A node counts as master when its MasterIdentifier is its own identifier.
-            return MasterIdentifier == NodeIdentifier ? true : false;
+            return MasterIdentifier == NodeIdentifier;
         }
 
         #region Serializer Methods
@@ -298,8 +298,6 @@ namespace Galtarix.QUANODOR.ConfigInterface
                 }
 
             }
-
-            int test = version;
         }
         #endregion
     }

@@ -12,20 +12,20 @@ namespace Galtarix.QUANODOR.ConfigInterface
     {
         public static QUANODORConfigProxy Connect(string servername, string instanceName, int port, bool singleSignOn, string domain, string username, string password, bool pingWithCredentials)
         {
-            QUANODORConfigProxy cofigProxy;
+            QUANODORConfigProxy configProxy;
             try
             {
                 // ref lets CreateConfigProxy write its defaults back, so the error message below
                 // names the machine and port actually tried.
-                cofigProxy = CreateConfigProxy(ref servername, ref instanceName, ref port);
+                configProxy = CreateConfigProxy(ref servername, ref instanceName, ref port);
 
                 // With single sign-on no explicit credential is set, and the caller's Windows
                 // identity is used.
                 if(!singleSignOn)
                 {
-                    cofigProxy.ClientCredentials.Windows.ClientCredential.Domain = domain;
-                    cofigProxy.ClientCredentials.Windows.ClientCredential.UserName = username;
-                    cofigProxy.ClientCredentials.Windows.ClientCredential.Password = password;
+                    configProxy.ClientCredentials.Windows.ClientCredential.Domain = domain;
+                    configProxy.ClientCredentials.Windows.ClientCredential.UserName = username;
+                    configProxy.ClientCredentials.Windows.ClientCredential.Password = password;
                 }
 
                 // Without the ping no call is made here, so a wrong server or credential only
@@ -34,12 +34,12 @@ namespace Galtarix.QUANODOR.ConfigInterface
                 {
                     try
                     {
-                        cofigProxy.PingWithCredentials();
+                        configProxy.PingWithCredentials();
                     }
                     catch
                     {
                         // A failed ping leaves the channel open or faulted, so it is aborted.
-                        cofigProxy.Abort();
+                        configProxy.Abort();
                         throw;
                     }
                 }
@@ -53,15 +53,15 @@ namespace Galtarix.QUANODOR.ConfigInterface
             }
             catch (SecurityAccessDeniedException)
             {
-                string securityAccesDeniedMessage = string.Format(ConfigInterface_lng.AccessDenied, servername, port);
-                throw new SecurityAccessDeniedException(securityAccesDeniedMessage);
+                string securityAccessDeniedMessage = string.Format(ConfigInterface_lng.AccessDenied, servername, port);
+                throw new SecurityAccessDeniedException(securityAccessDeniedMessage);
             }
             catch (FaultException e)
             {
                 throw new Exception (e.Message, e);
             }
 
-            return cofigProxy;
+            return configProxy;
         }
 
         private static QUANODORConfigProxy CreateConfigProxy(ref string servername, ref string instanceName, ref int port)
@@ -114,23 +114,23 @@ namespace Galtarix.QUANODOR.ConfigInterface
 
         public static QUANODORStreamingProxy ConnectToStream(string Servername, string InstanceName, int Port, bool singleSignOn, string domain, string username, string password)
         {
-            QUANODORStreamingProxy configProxy;
+            QUANODORStreamingProxy streamingProxy;
             try
             {
-                configProxy = CreateStreamingProxy( ref Servername, ref InstanceName, ref Port);
+                streamingProxy = CreateStreamingProxy( ref Servername, ref InstanceName, ref Port);
 
                 if (!singleSignOn)
                 {
-                    configProxy.ClientCredentials.Windows.ClientCredential.Domain = domain;
-                    configProxy.ClientCredentials.Windows.ClientCredential.UserName = username;
-                    configProxy.ClientCredentials.Windows.ClientCredential.Password = password;
+                    streamingProxy.ClientCredentials.Windows.ClientCredential.Domain = domain;
+                    streamingProxy.ClientCredentials.Windows.ClientCredential.UserName = username;
+                    streamingProxy.ClientCredentials.Windows.ClientCredential.Password = password;
                 }
             }
             catch (FaultException e)
             {
                 throw new Exception(e.Message, e);
             }
-            return configProxy;
+            return streamingProxy;
         }
         private static QUANODORStreamingProxy CreateStreamingProxy(ref string servername, ref string instanceName, ref int Port)
         {
@@ -177,7 +177,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
             tcpBinding.ReceiveTimeout = new TimeSpan(24, 0, 0);               // 24 x 60 x 60 x 10000000
             tcpBinding.OpenTimeout = new TimeSpan(0, 10, 0);                  // 10 minutes
             tcpBinding.SendTimeout = new TimeSpan(24, 0, 0);                  // 24 x 60 x 60 x 10000000
-            tcpBinding.MaxReceivedMessageSize = (long)Int32.MaxValue;         // 2 GB
+            tcpBinding.MaxReceivedMessageSize = Int32.MaxValue;               // 2 GB
             tcpBinding.MaxBufferSize = Int32.MaxValue;
             return tcpBinding;
         }
@@ -188,8 +188,8 @@ namespace Galtarix.QUANODOR.ConfigInterface
             tcpBinding.ReceiveTimeout = new TimeSpan(24, 0, 0);               // 24 x 60 x 60 x 10000000
             tcpBinding.OpenTimeout = new TimeSpan(0, 10, 0);                  // 10 minutes
             tcpBinding.SendTimeout = new TimeSpan(24, 0, 0);                  // 24 x 60 x 60 x 10000000
-            tcpBinding.MaxBufferPoolSize = (long)Int32.MaxValue;              // 2 GB
-            tcpBinding.MaxReceivedMessageSize = (long)Int32.MaxValue;         // 2 GB
+            tcpBinding.MaxBufferPoolSize = Int32.MaxValue;                    // 2 GB
+            tcpBinding.MaxReceivedMessageSize = Int32.MaxValue;               // 2 GB
             tcpBinding.MaxBufferSize = Int32.MaxValue;
             // Streamed mode lets file bodies exceed memory; MaxBufferSize then bounds only the
             // buffered headers.
@@ -202,7 +202,7 @@ namespace Galtarix.QUANODOR.ConfigInterface
             // does not reject large configuration object graphs.
             foreach (OperationDescription operation in proxy.Endpoint.Contract.Operations)
             {
-                var dataContractBehavior = operation.Behaviors.Find<DataContractSerializerOperationBehavior>() as DataContractSerializerOperationBehavior;
+                var dataContractBehavior = operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
                 if (dataContractBehavior != null)
                 {
                     dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;

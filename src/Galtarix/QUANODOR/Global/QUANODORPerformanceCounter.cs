@@ -132,7 +132,7 @@ namespace Galtarix.QUANODOR.Global
                 // returns 0 instead of dividing by zero.
                 if (vTimeDiff.TotalSeconds != 0)
                 {
-                    dFloatingAveragePerHour = m_SumCount / (double)vTimeDiff.TotalSeconds * 3600;
+                    dFloatingAveragePerHour = m_SumCount / vTimeDiff.TotalSeconds * 3600;
                 }
             }
             catch { }
@@ -474,12 +474,12 @@ namespace Galtarix.QUANODOR.Global
            PerformanceCounterType counterType)
         {
             // create the needed performance counters
-            CounterCreationData counterSQLErrorsInStoredProcedure = new System.Diagnostics.CounterCreationData(
+            CounterCreationData counterCreationData = new System.Diagnostics.CounterCreationData(
                 counterName, counterDiscription, counterType);
 
             // Adding an entry only stages it. Nothing is registered until
             // PerformanceCounterCategory.Create receives the collection.
-            m_vCounterCreationDataCollection.Add(counterSQLErrorsInStoredProcedure);
+            m_vCounterCreationDataCollection.Add(counterCreationData);
         }
 
         /// <summary>
@@ -492,14 +492,14 @@ namespace Galtarix.QUANODOR.Global
                                                                                         String CategoryName)
         {
             // create the performance counter
-            PerformanceCounter local = new PerformanceCounter(
+            PerformanceCounter counter = new PerformanceCounter(
                  CategoryName, counterName, false);
 
             // The counter is opened writable (readOnly false), so setting RawValue resets the
             // shared counter to 0 for every process that reads it.
-            local.RawValue = 0;
+            counter.RawValue = 0;
 
-            return local;
+            return counter;
         }
     }
 }

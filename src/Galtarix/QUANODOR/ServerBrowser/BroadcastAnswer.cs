@@ -48,19 +48,19 @@ namespace Galtarix.QUANODOR.ServerBrowser
         /// </summary>
         /// <param name="ResponseServerName">The name or IP address of the broadcasting machine.</param>
         /// <param name="ResponseServerIP">The IP address of the broadcasting machine.</param>
-        /// <param name="ResonsePort">The port, the broadcasting machine listens to (TCP).</param>
+        /// <param name="ResponsePort">The port, the broadcasting machine listens to (TCP).</param>
         /// <param name="LocalServerName">The name or IP address of the local server.</param>
         /// <param name="LocalServiceInfos">The instance names and ports of the local services.</param>
         /// <param name="bDebug">If true, write additional debug information.</param>
         public BroadcastAnswer(
-            string ResponseServerName, IPAddress ResponseServerIP, int ResonsePort,
+            string ResponseServerName, IPAddress ResponseServerIP, int ResponsePort,
             string LocalServerName, List<KeyValuePair<string, int>> LocalServiceInfos, bool bDebug)
         {
             Debug = bDebug;
             m_ResponseServerName = ResponseServerName;
             m_ResponseServerIP = ResponseServerIP;
             m_LocalServerName = LocalServerName;
-            m_ResponsePort = ResonsePort;
+            m_ResponsePort = ResponsePort;
             m_LocalServiceInfos = LocalServiceInfos;
         }
 

@@ -111,10 +111,10 @@ namespace Galtarix.QUANODOR.ServerBrowser
                     {
                         continue;
                     }
-                    string sDebugOutout;
+                    string sDebugOutput;
 
-                    sDebugOutout = String.Format("Broadcast received from {0}:{1} / {2}.", sName, sItems[2], ClientExplorerAddress.ToString());
-                    Log(sDebugOutout);
+                    sDebugOutput = String.Format("Broadcast received from {0}:{1} / {2}.", sName, sItems[2], ClientExplorerAddress.ToString());
+                    Log(sDebugOutput);
 
                     // As soon as a broadcast is received, process the answer in a thread.
                     BroadcastAnswer BroadCastAnswerThreadObject = new BroadcastAnswer(sName, ClientExplorerAddress, iPort, this.m_LocalServerName, this.m_LocalServiceInfos, Debug);
