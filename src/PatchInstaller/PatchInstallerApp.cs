@@ -31,9 +31,9 @@ namespace PatchInstaller
 
                 // Filled by initPatchInstaller: on success [0] is the main patch file and [2] the
                 // pre-patch file; on failure [0] is the message text and [1] the caption.
-                string[] returnCode = new string[3];
+                string[] initResult = new string[3];
                 //Init and make teh user agree 
-                if (patchInstallerHelper.initPatchInstaller(ref returnCode))
+                if (patchInstallerHelper.initPatchInstaller(ref initResult))
                 {
                     if (showDialogs)
                     {
@@ -55,9 +55,9 @@ namespace PatchInstaller
                     if (!rm.All(ch => "acdemopsuvACDEMOPSUV".IndexOf(ch) >= 0))
                         rm = "";
 
-                    string filePatchAmd = returnCode[2] ?? string.Empty;
+                    string filePrePatch = initResult[2] ?? string.Empty;
                     //addd path returned from hhelper initpatch 
-                    string file = returnCode[0];
+                    string file = initResult[0];
                     string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "msiexec.exe");
                     
                     
@@ -72,7 +72,7 @@ namespace PatchInstaller
                         arguments += " PATCHINSTALL=1 /P ";
                         // Patch paths resolve against this executable's folder, not the working
                         // directory, and are quoted so spaces survive.
-                        arguments += "\"" + Path.Combine(currentDir, filePatchAmd) + "\"";
+                        arguments += "\"" + Path.Combine(currentDir, filePrePatch) + "\"";
 
                         argumentsProd += "/norestart /qb REINSTALL=ALL REINSTALLMODE=" + (rm.Equals(string.Empty) ? "omus" : rm);
                         argumentsProd += " PATCHINSTALL=1 /P ";
@@ -82,7 +82,7 @@ namespace PatchInstaller
                     {
                         arguments += "/norestart /passive REINSTALL=ALL REINSTALLMODE=" + (rm.Equals(string.Empty) ? "omus" : rm);
                         arguments += " PATCHINSTALL=1 /P ";
-                        arguments += "\"" + Path.Combine(currentDir, filePatchAmd) + "\"";
+                        arguments += "\"" + Path.Combine(currentDir, filePrePatch) + "\"";
 
                         argumentsProd += "/norestart /passive REINSTALL=ALL REINSTALLMODE=" + (rm.Equals(string.Empty) ? "omus" : rm);
                         argumentsProd += " PATCHINSTALL=1 /P ";
@@ -225,8 +225,8 @@ namespace PatchInstaller
                 else
                 {
                     if (showDialogs)
-                        MessageBox.Show(null, returnCode[0], returnCode[1], MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    log.message(returnCode[0]);
+                        MessageBox.Show(null, initResult[0], initResult[1], MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    log.message(initResult[0]);
                 }
             }
             catch (Exception ex)
