@@ -193,7 +193,6 @@ namespace Galtarix.QUANODOR.Global
                     // equal to the list total.
                     m_SumCount -= vItem.Value;
                     m_vItems.RemoveFirst();
-                    vItem = m_vItems.FirstOrDefault();
 
                     if (m_vItems.Count > 0)
                     {
